@@ -24,7 +24,7 @@ namespace GetDriveLetter
             if (args.Length < 2) { return; }
             string dirname = System.Reflection.Assembly.GetExecutingAssembly().Location;
             owndir = "";
-            int slash = dirname.LastIndexOf("\\");
+            int slash = dirname.LastIndexOf(Path.DirectorySeparatorChar);
             // The output file lives beside the executable, not in the current directory.
             if (slash > -1) { owndir = dirname.Substring(0, slash); }
 
@@ -115,20 +115,21 @@ namespace GetDriveLetter
                             foreach (ManagementObject mo1 in mo.GetRelated("Win32_LogicalDisk"))
                             {
                                 // With a serial given, only disks whose PNP device ID contains it,
-                                // case-insensitively, set a new line.
+                                // case-insensitively, print and append a line.
                                 if (Serial.Length > 0)
                                 {
                                     if (Secondentity[i].ToLower().Contains(Serial.ToLower()))
                                     {
                                         pdir = args0 + "|"+ mo1["Name"].ToString();
                                     }
+                                    else { continue; }
                                 }
                                 else { pdir = args0 + "|" + mo1["Name"].ToString(); }
 
                                 Console.WriteLine(pdir);
                                 // The file is opened in append mode for each drive letter, so
                                 // repeated runs accumulate lines rather than replace them.
-                                StreamWriter txt = new StreamWriter(owndir + "\\" + FileName, true);
+                                StreamWriter txt = new StreamWriter(owndir + Path.DirectorySeparatorChar + FileName, true);
                                 txt.WriteLine(pdir);
                                 txt.Close();
                                 

@@ -33,5 +33,22 @@ namespace GetDriveLetter.Tests
             Assert.Equal("", Run("VID_1234&PID_5678"));
             Assert.Equal("", Run(@"USB\VID_9999&PID_0001", "none.txt"));
         }
+
+        [Fact]
+        public void PrintsOnlyTheDriveWhoseDiskHoldsTheSerial()
+        {
+            Assert.Equal("USB\\VID_1234&PID_5678\\ABC|E:\n", Run(@"USB\VID_1234&PID_5678\ABC", "serial.txt"));
+            Assert.Equal("usb\\vid_1234&pid_5678\\xyz|F:\n", Run(@"usb\vid_1234&pid_5678\xyz", "serial.txt"));
+        }
+
+        [Fact]
+        public void AppendsThePrintedLinesToTheFileBesideTheExecutable()
+        {
+            string file = Path.Combine(AppContext.BaseDirectory, "appended.txt");
+            File.Delete(file);
+            string line = Run(@"USB\VID_1234&PID_5678\ABC", "appended.txt");
+            Run(@"USB\VID_1234&PID_5678\ABC", "appended.txt");
+            Assert.Equal(line + line, File.ReadAllText(file));
+        }
     }
 }
