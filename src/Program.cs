@@ -90,8 +90,11 @@ namespace GetDriveLetter
                 }
             }
 
-            catch (Exception )
+            catch (Exception e)
             {
+                // A WMI failure is reported, not taken for a missing device.
+                Console.Error.WriteLine(e.Message);
+                Environment.ExitCode = 1;
             }
 
 
