@@ -92,7 +92,7 @@ namespace GetDriveLetter
 
             catch (Exception e)
             {
-                // A WMI failure is reported, not taken for a missing device.
+                // A failure while collecting devices is reported, not taken for a missing device.
                 Console.Error.WriteLine(e.Message);
                 Environment.ExitCode = 1;
             }
