@@ -22,7 +22,7 @@ namespace GetDriveLetter
             // Both the identifier and the file name are required, and the program otherwise exits
             // without output.
             if (args.Length < 2) { return; }
-            string dirname = System.Reflection.Assembly.GetExecutingAssembly().Location;
+            string dirname = Assembly.GetExecutingAssembly().Location;
             owndir = "";
             int slash = dirname.LastIndexOf(Path.DirectorySeparatorChar);
             // The output file lives beside the executable, not in the current directory.
