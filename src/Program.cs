@@ -22,11 +22,11 @@ namespace GetDriveLetter
             // Both the identifier and the file name are required, and the program otherwise exits
             // without output.
             if (args.Length < 2) { return; }
-            string dirname = Assembly.GetExecutingAssembly().Location;
+            string assemblyPath = Assembly.GetExecutingAssembly().Location;
             owndir = "";
-            int slash = dirname.LastIndexOf(Path.DirectorySeparatorChar);
+            int slash = assemblyPath.LastIndexOf(Path.DirectorySeparatorChar);
             // The output file lives beside the executable, not in the current directory.
-            if (slash > -1) { owndir = dirname.Substring(0, slash); }
+            if (slash > -1) { owndir = assemblyPath.Substring(0, slash); }
 
             FileName = args[1];
             VidPid = args[0];
