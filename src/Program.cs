@@ -103,7 +103,7 @@ namespace GetDriveLetter
 
         public static void GetDriveLetter()
         {
-            string pdir = "";
+            string line = "";
             for (int i =0; i < Secondentity.Count ; i++) { 
                     ManagementObjectSearcher moSearch = new ManagementObjectSearcher("select * from Win32_DiskDrive");
 
@@ -123,17 +123,17 @@ namespace GetDriveLetter
                                 {
                                     if (Secondentity[i].ToLower().Contains(Serial.ToLower()))
                                     {
-                                        pdir = args0 + "|"+ mo1["Name"].ToString();
+                                        line = args0 + "|"+ mo1["Name"].ToString();
                                     }
                                     else { continue; }
                                 }
-                                else { pdir = args0 + "|" + mo1["Name"].ToString(); }
+                                else { line = args0 + "|" + mo1["Name"].ToString(); }
 
-                                Console.WriteLine(pdir);
+                                Console.WriteLine(line);
                                 // The file is opened in append mode for each drive letter, so
                                 // repeated runs accumulate lines rather than replace them.
                                 StreamWriter txt = new StreamWriter(owndir + Path.DirectorySeparatorChar + FileName, true);
-                                txt.WriteLine(pdir);
+                                txt.WriteLine(line);
                                 txt.Close();
                                 
                             }
